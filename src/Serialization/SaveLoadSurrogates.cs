@@ -106,5 +106,53 @@ namespace GalraVik.CloudMeadow.Serialization
         #endregion
     }
 
+    internal sealed class TransformSurrogate : ISerializationSurrogate
+    {
+        #region ISerializationSurrogate implementation
+
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            var t = (Transform)obj;
+        }
+
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+        {
+            var t = (Transform)obj;
+
+            return obj;
+        }
+
+        #endregion
+    }
+
+    internal sealed class Vector3Surrogate : ISerializationSurrogate
+    {
+        #region ISerializationSurrogate implementation
+
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            var v = (Vector3)obj;
+
+            info.AddValue("x", v.x);
+            info.AddValue("y", v.y);
+            info.AddValue("z", v.z);
+        }
+
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+        {
+            var v = (Vector3)obj;
+
+            v.x = (float)info.GetValue("x", typeof(float));
+            v.y = (float)info.GetValue("y", typeof(float));
+            v.z = (float)info.GetValue("z", typeof(float));
+
+            obj = v;
+
+            return obj;
+        }
+
+        #endregion
+    }
+
     #endregion
 }

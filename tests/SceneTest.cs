@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using GalraVik.CloudMeadow.Serialization;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Each test starts on an empty world, with a seeded Random and a fresh data folder.
+    /// </summary>
+    public abstract class SceneTest : IDisposable
+    {
+        protected SceneTest()
+        {
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType(typeof(GameObject)))
+            {
+                UnityEngine.Object.Destroy(go);
+            }
+
+            SaveLoadMenu.Instance = null;
+            UnityEngine.Random.InitState(7);
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid());
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(Application.persistentDataPath))
+            {
+                Directory.Delete(Application.persistentDataPath, true);
+            }
+        }
+    }
+}
