@@ -100,8 +100,8 @@ namespace GalraVik.CloudMeadow.Combat
 
         /// <summary>
         /// Holds allies first (the player first unless disabled, then companions), then enemies, in
-        /// creation order. The adjacency lookups depend on this layout, so units must only be
-        /// appended, never reordered or removed.
+        /// creation order. The adjacency lookups depend on this layout, so a unit must only be
+        /// added at the end of its side, never reordered or removed.
         /// </summary>
         private IList<CombatUnit> allUnits;
         private int allyCount;
@@ -181,42 +181,43 @@ namespace GalraVik.CloudMeadow.Combat
         /// Yields the valid units of one side in a fixed order that starts at the slot
         /// firstUnitIndex (0 to 5, relative to the side's first index indexOffset). The orders are
         /// hard-coded per slot; for example slot 1 gives slots 1, 3, 0, 5, 2, 4. Each slot is
-        /// checked against allUnits.Count before it is read, but not against the side's own count.
-        /// With indexOffset 0 (allies), slots 4 and 5 can reach enemy units when there are fewer
-        /// than six allies.
+        /// checked against the end of the side it walks before it is read (allyCount for the
+        /// allies, allyCount + enemyCount for the enemies).
         /// </summary>
         private IEnumerable<CombatUnit> ValidUnitOrderedByAdjacency(int firstUnitIndex, int indexOffset)
         {
+            var sideEnd = indexOffset < allyCount ? allyCount : allyCount + enemyCount;
+
             switch (firstUnitIndex)
             {
                 case 0:
                 {
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
 
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
@@ -225,32 +226,32 @@ namespace GalraVik.CloudMeadow.Combat
                 }
                 case 1:
                 {
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
 
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
@@ -259,32 +260,32 @@ namespace GalraVik.CloudMeadow.Combat
                 }
                 case 2:
                 {
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
 
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
@@ -293,32 +294,32 @@ namespace GalraVik.CloudMeadow.Combat
                 }
                 case 3:
                 {
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
 
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
@@ -327,32 +328,32 @@ namespace GalraVik.CloudMeadow.Combat
                 }
                 case 4:
                 {
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
 
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
@@ -361,32 +362,32 @@ namespace GalraVik.CloudMeadow.Combat
                 }
                 case 5:
                 {
-                    if (indexOffset + 5 < allUnits.Count && allUnits[indexOffset + 5].IsUnitValid())
+                    if (indexOffset + 5 < sideEnd && allUnits[indexOffset + 5].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 5];
                     }
 
-                    if (indexOffset + 3 < allUnits.Count && allUnits[indexOffset + 3].IsUnitValid())
+                    if (indexOffset + 3 < sideEnd && allUnits[indexOffset + 3].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 3];
                     }
 
-                    if (indexOffset + 1 < allUnits.Count && allUnits[indexOffset + 1].IsUnitValid())
+                    if (indexOffset + 1 < sideEnd && allUnits[indexOffset + 1].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 1];
                     }
 
-                    if (indexOffset < allUnits.Count && allUnits[indexOffset].IsUnitValid())
+                    if (indexOffset < sideEnd && allUnits[indexOffset].IsUnitValid())
                     {
                         yield return allUnits[indexOffset];
                     }
 
-                    if (indexOffset + 2 < allUnits.Count && allUnits[indexOffset + 2].IsUnitValid())
+                    if (indexOffset + 2 < sideEnd && allUnits[indexOffset + 2].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 2];
                     }
 
-                    if (indexOffset + 4 < allUnits.Count && allUnits[indexOffset + 4].IsUnitValid())
+                    if (indexOffset + 4 < sideEnd && allUnits[indexOffset + 4].IsUnitValid())
                     {
                         yield return allUnits[indexOffset + 4];
                     }
@@ -417,9 +418,10 @@ namespace GalraVik.CloudMeadow.Combat
         #region Component Initialisation
 
         /// <summary>
-        /// The order here matters. Units must exist before the pool size is taken from the side
-        /// counts and before the anchors are shifted by those counts. onCombatStart is invoked
-        /// last, after every ability has subscribed to it.
+        /// The order here matters. The anchors are shifted by the side counts of the combat
+        /// description before the units are placed at them, and units must exist before the pool
+        /// size is taken from the side counts. onCombatStart is invoked last, after every ability
+        /// has subscribed to it.
         /// </summary>
         private void Start()
         {
@@ -446,6 +448,7 @@ namespace GalraVik.CloudMeadow.Combat
 
             CustomAbilityUi.Populate(GetComponentInChildren<Canvas>(true), actionButtonPrefab, actionBar,
                 abilitiesBar, genericAbilityBar);
+            InitBackgroundAndAnchors();
             InitCombatUnits();
 
             // The pools are sized to the larger side, for example 4 allies against 6 enemies gives
@@ -457,7 +460,6 @@ namespace GalraVik.CloudMeadow.Combat
             resistTextPool     = new PrefabPool(resistText, poolSize, this);
             damageNumbersPool  = new PrefabPool(damageNumbers, poolSize, this);
 
-            InitBackgroundAndAnchors();
             InitCombatAudio();
 
             darkener = new CombatDarkener(this);
@@ -476,9 +478,8 @@ namespace GalraVik.CloudMeadow.Combat
             //adjust enemy anchors
             var offset = (enemyAnchors[0].position - enemyAnchors[1].position) / 2;
 
-            // This counts units already created. It therefore has to run after InitCombatUnits,
-            // and it moves anchors that the units have already copied into AnchorPoint.
-            if (AllEnemies.Count() % 2 != 0)
+            // The side counts come from the combat description, as no unit is placed yet.
+            if (GameManager.Instance.CombatDescription.Enemies.Count % 2 != 0)
             {
                 // Move enemies towards right
                 foreach (var anchor in enemyAnchors)
@@ -490,7 +491,8 @@ namespace GalraVik.CloudMeadow.Combat
             // adjust ally anchors
             offset = (allyAnchors[0].position - allyAnchors[1].position) / 2;
 
-            if (AllAllies.Count() % 2 != 0)
+            if ((GameManager.Instance.CombatDescription.Allies.Count
+                 + (GameManager.Instance.CombatDescription.DisablePlayer ? 0 : 1)) % 2 != 0)
             {
                 // Move party towards left
                 foreach (var anchor in allyAnchors)
@@ -597,24 +599,22 @@ namespace GalraVik.CloudMeadow.Combat
             unit.OppositeAnchorPoint = pos2;
             unit.CombatManager    = this;
 
+            unit.Stats = stats;
+
             // Floor scaling uses a factor of (floor - 1) * 0.2 + (playerLevel + 1) * 0.01. For
             // example, floor 3 with player level 9 gives 0.4 + 0.1 = 0.5, so each stat grows by
-            // 50%. Stamina is scaled from Physique, not from Stamina itself. Bosses and floor 1
-            // are skipped.
+            // 50%. Bosses and floor 1 are skipped.
             if (stats.Type != MonsterType.Boss)
                 if (side == CombatSide.Enemy && GameManager.Status.CurrentFloor > 1.0f)
                 {
 
                     unit.Stats[StatModifiers.Physique, false, false] += unit.Stats[StatModifiers.Physique, false, false] * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f));
-                    unit.Stats[StatModifiers.Stamina, false, false] += unit.Stats[StatModifiers.Physique, false, false] * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f));
+                    unit.Stats[StatModifiers.Stamina, false, false] += unit.Stats[StatModifiers.Stamina, false, false] * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f));
                     unit.Stats[StatModifiers.Intuition, false, false] += unit.Stats[StatModifiers.Intuition, false, false] * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f));
                     unit.Stats[StatModifiers.Swiftness, false, false] += unit.Stats[StatModifiers.Swiftness, false, false] * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f));
 
                     unit.Stats.XPReward = Mathf.FloorToInt(unit.Stats.XPReward + (unit.Stats.XPReward * ((GameManager.Status.CurrentFloor - 1.0f) * 0.2f + ((GameManager.Status.Player.level + 1) * 0.01f))));
                 }
-            // The Stats assignment comes after the scaling block, so the scaled values are
-            // whatever unit.Stats held before this line, not the values from the stats argument.
-            unit.Stats = stats;
             unit.Initialization();
 
             if (side == CombatSide.Ally)
@@ -630,7 +630,7 @@ namespace GalraVik.CloudMeadow.Combat
                 }
             }
 
-            allUnits.Add(unit);
+            allUnits.Insert(side == CombatSide.Ally ? AllAllies.Count() : allUnits.Count, unit);
         }
 
         private void PostInstantiateCombatUnitAbilities(CombatUnit unit)
@@ -1532,8 +1532,8 @@ namespace GalraVik.CloudMeadow.Combat
         }
 
         /// <summary>
-        /// Runtime additions are capped at 4 allies and 6 enemies. A new ally is appended after any
-        /// existing enemies, which breaks the allies-first layout the adjacency offsets depend on.
+        /// Runtime additions are capped at 4 allies and 6 enemies. A new ally goes in after the last
+        /// ally and a new enemy after the last enemy, and the side's count grows by one.
         /// </summary>
         public void RuntimeAddUnit(MonsterStats monster, CombatSide side)
         {
@@ -1546,6 +1546,16 @@ namespace GalraVik.CloudMeadow.Combat
             }
 
             InstantiateCombatUnit(monster, side);
+
+            if (side == CombatSide.Ally)
+            {
+                allyCount++;
+            }
+            else
+            {
+                enemyCount++;
+            }
+
             PostInstantiateCombatUnitAbilities(
                 side == CombatSide.Ally ? AllAllies.Last() : AllEnemies.Last());
         }
