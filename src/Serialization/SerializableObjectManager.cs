@@ -526,12 +526,12 @@ namespace GalraVik.CloudMeadow.Serialization
                 go.AddComponent<ObjectIdentifier>();
             }
 
+            UnpackComponents(ref go, sceneObject);
+
             var OI = go.GetComponent<ObjectIdentifier>();
 
             OI.id       = sceneObject.id;
             OI.idParent = sceneObject.idParent;
-
-            UnpackComponents(ref go, sceneObject);
 
             var OIs = go.GetComponentsInChildren<ObjectIdentifier>();
 
