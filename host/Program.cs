@@ -241,8 +241,10 @@ namespace Host
                 var fields = saved.objectComponents.Where(c => c.componentName != typeof(ObjectIdentifier).FullName)
                                   .SelectMany(c => c.fields).Select(f => f.Key + "=" + f.Value);
 
+                var parent = identifier.transform.parent;
+
                 Console.WriteLine($"object {saved.name}: prefab {saved.prefabName}, id {saved.id ?? "none"}, "
-                                  + $"parent {saved.idParent ?? "none"}, position {saved.position}, {string.Join(", ", fields)}");
+                                  + $"parent {(parent == null ? "none" : parent.name)}, position {saved.position}, {string.Join(", ", fields)}");
             }
         }
 
