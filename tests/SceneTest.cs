@@ -25,6 +25,19 @@ namespace Tests
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid());
         }
 
+        /// <summary>
+        /// Runs frames until the condition holds, and fails where it never does.
+        /// </summary>
+        protected static void RunUntil(Func<bool> condition)
+        {
+            for (var frame = 0; frame < 3000 && !condition(); frame++)
+            {
+                Application.RunFrame(1.0f / 60);
+            }
+
+            Assert.True(condition());
+        }
+
         public void Dispose()
         {
             if (Directory.Exists(Application.persistentDataPath))

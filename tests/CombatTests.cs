@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GalraVik.CloudMeadow.Combat;
+using GalraVik.CloudMeadow.Enum;
+using GalraVik.CloudMeadow.Managers;
+using GalraVik.CloudMeadow.Monsters;
+using Host;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    public class CombatTests : SceneTest
+    {
+        private CombatManagerNew combat;
+
+        private static MonsterStats Creature(string name, string profile, float swiftness, string more = "")
+        {
+            return JsonUtility.FromJson<MonsterStats>(
+                $$"""{"ID":"{{name}}","Name":"{{name}}","ProfileName":"{{profile}}","Physique":10,"Stamina":40,"Swiftness":{{swiftness}}{{more}}}""");
+        }
+
+        private static GameStatus Status(float swiftness, string more = "", params MonsterStats[] party)
+        {
+            return new GameStatus
+            {
+                Player = Creature("Hero", "Player", swiftness, more), Party = party.ToList(), Monsters = party.ToList()
+            };
+        }
+
+        private void Fight(GameStatus status, IEnumerable<MonsterStats> allies, params MonsterStats[] enemies)
+        {
+            combat = Scenes.BuildCombat(status, new CombatDescription { Allies = allies.ToList(), Enemies = enemies.ToList() }, "Meadow");
+            Commands.Frames(1);
+        }
+
+        private static CombatUnit Unit(string name)
+        {
+            return GameObject.Find(name).GetComponent<CombatUnit>();
+        }
+
+        private static string Rewards => GameObject.Find("Rewards")?.GetComponent<Text>().text;
+
+        private static string Message => GameObject.Find("PlayerMessage").GetComponent<Text>().text;
+
+        private void Target(string name)
+        {
+            Commands.Frames(1);
+            Commands.Run("point " + name);
+            Commands.Run("mouse 0");
+            Commands.Frames(10);
+        }
+
+        private void TurnOf(string name)
+        {
+            RunUntil(() => combat.ActiveUnit == Unit(name));
+        }
+
+        [Fact]
+        public void AFightStartsFromItsDescription()
+        {
+            var status = Status(10, "", Creature("Fang", "Wolf", 10));
+            status.CurrentFloor = 3;
+            status.Player.level = 9;
+            status.StartingBuffs.Add(BuffClass.Strength);
+            var boss = Creature("Golem", "Golem", 10, ",\"Type\":\"Boss\"");
+
+            Fight(status, status.Party, Creature("Slime", "Slime", 10, ",\"XPReward\":40"), boss, Creature("Bat", "Cat", 10));
+
+            var slime = Unit("Slime[0]");
+            Assert.Equal(new[] { 15f, 60f, 15f, 60f }, new[] { slime.Stats.Physique, slime.Stats.Stamina, slime.Stats.Swiftness, slime.HP });
+            Assert.Equal(60, slime.Stats.XPReward);
+            Assert.Equal(40f, Unit("Golem[1]").Stats.Stamina);
+            Assert.True(Unit("Hero[0]").AffectedBy(BuffClass.Strength) && Unit("Fang[1]").AffectedBy(BuffClass.Strength));
+            Assert.False(slime.AffectedBy(BuffClass.Strength));
+            Assert.Empty(status.StartingBuffs);
+
+            // Three enemies: their anchors move by half a slot before the units are placed.
+            Assert.Equal(5.15f, slime.transform.position.x, 3);
+            Assert.Equal(slime.transform.position.x, slime.AnchorPoint.x);
+            Assert.Equal(-4.5f, Unit("Hero[0]").transform.position.x, 3);
+        }
+
+        [Fact]
+        public void AnEnemysTurnHitsAnAlly()
+        {
+            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 30));
+
+            RunUntil(() => Unit("Hero[0]").HP < 40);
+        }
+
+        [Fact]
+        public void APlayersTurnUsesTheClickedAbilityOnTheClickedTarget()
+        {
+            Fight(Status(30), new MonsterStats[0], Creature("Cat", "Cat", 1), Creature("Bat", "Cat", 1));
+            TurnOf("Hero[0]");
+
+            Commands.Click("Strike");
+            Commands.Frames(1);
+            Assert.Equal("Select an Enemy Target", Message);
+            Target("Bat[1]");
+
+            Assert.True(Unit("Bat[1]").HP < 40);
+            Assert.Equal(40, Unit("Cat[0]").HP);
+            Assert.NotEqual(Unit("Hero[0]"), combat.ActiveUnit);
+        }
+
+        [Fact]
+        public void VictoryGivesXpKoronaAndAtMostOneEggAndOneSeed()
+        {
+            const string loot = ",\"XPReward\":40,\"KoronaReward\":10,\"LootTable\":[{\"Chance\":1,\"Item\":[{\"Code\":\"RNG-Seeds\"},{\"Code\":\"RNG-Egg\"}]}]";
+            var status = Status(1, ",\"XPGain\":{\"Amount\":0.25},\"HeldItem\":{\"Code\":\"LuckyCharm\"}", Creature("Fang", "Wolf", 1));
+            Fight(status, status.Party, Creature("Cat", "Cat", 1, loot), Creature("Bat", "Cat", 1, loot), Creature("Rat", "Cat", 1, loot));
+
+            foreach (var enemy in new[] { "Cat[0]", "Bat[1]", "Rat[2]" })
+            {
+                Unit(enemy).HP = 0;
+            }
+
+            Commands.Frames(1);
+
+            Assert.StartsWith("Victory | XP: 150 | Korona: 30 | Items: ", Rewards.Replace("\n", " | "));
+            Assert.True(GameManager.Status.CombatWon);
+            Assert.Equal(150, status.Player.Xp);
+            Assert.Equal(120, status.Party[0].Xp);
+            Assert.Equal(45, status.Currency.Korona);
+            Assert.Single(status.Inventory, entry => entry.Code.Contains("Seeds"));
+            Assert.Equal("Found in Dungeon", Assert.Single(status.Inventory, entry => entry.Code.Contains("Egg")).Description);
+        }
+
+        [Fact]
+        public void DefeatSendsTheRunBackToTheMenu()
+        {
+            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 1));
+
+            Unit("Hero[0]").HP = 0;
+            Commands.Frames(1);
+
+            Assert.StartsWith("Defeat", Rewards);
+            Assert.False(GameManager.Status.CombatWon);
+            Assert.True(GameManager.Status.Flags.ExitToMenu);
+            Assert.Equal("Cloverton", GameManager.Instance.PreCombatSceneName);
+        }
+
+        [Theory]
+        [InlineData(true, "Defeat")]
+        [InlineData(false, "Victory")]
+        public void TheEmergencyExitLosesOnlyAnInescapableFight(bool inescapable, string result)
+        {
+            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 1));
+            GameManager.Instance.CombatDescription.Inescapable = inescapable;
+
+            Commands.Click("EmergencyExit");
+
+            Assert.StartsWith(result, Rewards);
+            Assert.Throws<ArgumentException>(() => Commands.Click("EmergencyExit"));
+        }
+
+        [Fact]
+        public void TheCatBellWinsWithoutXpOnlyAgainstACat()
+        {
+            Fight(Status(1), new MonsterStats[0], Creature("Wolf", "Wolf", 1, ",\"XPReward\":40"));
+            Commands.Run("call CombatManager CatBellItemEvent");
+            Assert.Null(Rewards);
+
+            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 1, ",\"Type\":\"Cat\",\"XPReward\":40"));
+            Commands.Run("call CombatManager CatBellItemEvent");
+            Assert.StartsWith("Victory\nXP: 0", Rewards);
+            Assert.Equal(0, GameManager.Status.Player.Xp);
+        }
+
+        [Fact]
+        public void TheEndOfCombatCarriesHpOverAtLeastOneAndLoadsTheScene()
+        {
+            var fang = Creature("Fang", "Wolf", 1);
+            var ranger = Creature("Ranger", "Ranger", 1, ",\"Type\":\"NPC\"");
+            var status = Status(1, "", fang);
+            status.Companions["Ranger"] = ranger;
+            Fight(status, new[] { fang, ranger }, Creature("Cat", "Cat", 1));
+
+            Unit("Cat[0]").HP = 0;
+            Unit("Hero[0]").HP = 25.6f;
+            Unit("Fang[1]").HP = 0;
+            Unit("Ranger[2]").HP = 7;
+            Commands.Frames(1);
+            Commands.Click("Continue");
+
+            Assert.Equal(25, status.CurrentHP);
+            Assert.Equal(1, fang.CurrentHealth);
+            Assert.Equal(7, ranger.CurrentHealth);
+            Assert.Equal("Meadow", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void AnAllyAddedDuringTheFightJoinsTheAllies()
+        {
+            Fight(Status(30, ",\"Intuition\":10"), new[] { Creature("Fang", "Wolf", 1) }, Creature("Cat", "Cat", 1), Creature("Bat", "Cat", 1));
+
+            Commands.Run("add ally {\"Name\":\"Pup\",\"ProfileName\":\"Wolf\",\"Stamina\":40,\"CurrentHealth\":10}");
+            TurnOf("Hero[0]");
+            Commands.Click("Mend");
+            Target("Pup[2]");
+
+            Assert.Equal(CombatSide.Ally, Unit("Pup[2]").Side);
+            Assert.Equal(25, Unit("Pup[2]").HP);
+        }
+
+        [Fact]
+        public void ASkippedTurnTicksTheCooldownsTwice()
+        {
+            Fight(Status(30), new MonsterStats[0], Creature("Cat", "Cat", 1));
+            TurnOf("Hero[0]");
+            var hero = Unit("Hero[0]");
+            hero.Cooldowns[1] = 2;
+
+            Commands.Click("Skip");
+
+            Assert.Equal(0, hero.Cooldowns[1]);
+            Assert.Null(combat.ActiveUnit);
+        }
+
+        [Fact]
+        public void AdjacencyWalksOutwardFromTheTargetAndStaysOnItsSide()
+        {
+            var cats = Enumerable.Range(1, 5).Select(i => Creature("Cat", "Cat", 0)).ToArray();
+            Fight(Status(3), new[] { Creature("Fang", "Wolf", 0) }, new[] { Creature("Golem", "Golem", 30) }.Concat(cats).ToArray());
+            var golem = Unit("Golem[0]");
+            golem.Cooldowns[0] = 9;
+
+            // The Golem's only usable ability hits every ally, and none of its own side.
+            RunUntil(() => golem.Cooldowns[1] > 0);
+            Commands.Frames(5);
+            Assert.True(Unit("Hero[0]").HP < 40 || Unit("Fang[1]").HP < 40);
+            Assert.All(cats.Select((c, i) => Unit($"Cat[{i + 1}]")), cat => Assert.Equal(40, cat.HP));
+
+            // A strike on slot 1 that reaches three units hits slots 1, 3 and 0.
+            TurnOf("Hero[0]");
+            Unit("Hero[0]").Abilities[0].SingleTargetAoeCount = 3;
+            Commands.Click("Strike");
+            Target("Cat[1]");
+
+            var hit = new[] { golem, Unit("Cat[1]"), Unit("Cat[2]"), Unit("Cat[3]"), Unit("Cat[4]"), Unit("Cat[5]") }
+                      .Select(unit => unit.HP < 40).ToArray();
+            Assert.Equal(new[] { true, true, false, true, false, false }, hit);
+        }
+
+        [Fact]
+        public void ATauntedEnemyStrikesItsTaunterAndTheInterceptorStrikesBack()
+        {
+            Fight(Status(0), new[] { Creature("Fang", "Wolf", 0, ",\"Stamina\":400") }, Creature("Cat", "Cat", 30, ",\"Stamina\":400"));
+            Unit("Cat[0]").AddEffect(new Buff { Class = BuffClass.Taunt, Caster = Unit("Fang[1]"), Duration = 99 });
+            Unit("Fang[1]").AddEffect(new Buff { Class = BuffClass.Interception, Caster = Unit("Hero[0]"), Duration = 99 });
+
+            Commands.Frames(600);
+
+            Assert.True(Unit("Cat[0]").HP < 400);
+            Assert.True(Unit("Fang[1]").HP < 400);
+            Assert.Equal(40, Unit("Hero[0]").HP);
+        }
+
+        [Fact]
+        public void CooldownsAreCommittedOnceTheTargetsAreKnownAndPassivesActAtTurnStart()
+        {
+            Fight(Status(30), new MonsterStats[0], Creature("Cat", "Cat", 1), Creature("Slime", "Slime", 20, ",\"Intuition\":10,\"CurrentHealth\":20"));
+            TurnOf("Hero[0]");
+
+            Commands.Click("Strike");
+            Commands.Frames(1);
+            Commands.Run("mouse 1");
+            Commands.Frames(2);
+            Assert.Equal(string.Empty, Message);
+            Assert.Same(Unit("Hero[0]"), combat.ActiveUnit);
+            Assert.True(GameObject.Find("ActionBar").activeSelf);
+
+            Commands.Click("Sweep");
+            Commands.Frames(5);
+            Assert.Equal(1, Unit("Hero[0]").Cooldowns[1]);
+
+            var slime = Unit("Slime[1]");
+            var before = slime.HP;
+            RunUntil(() => slime.Cooldowns[1] > 0);
+            Assert.Equal(2, slime.Cooldowns[1]);
+            Assert.Equal(before + 5, slime.HP);
+
+            TurnOf("Hero[0]");
+            Assert.Throws<ArgumentException>(() => Commands.Click("Sweep"));
+        }
+    }
+}
