@@ -262,6 +262,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ATauntWhoseCasterHasDiedNoLongerHolds()
+        {
+            Fight(Status(30), new[] { Creature("Fang", "Wolf", 0) }, Creature("Cat", "Cat", 0));
+            TurnOf("Hero[0]");
+            Commands.Click("Taunt");
+            Commands.Frames(5);
+
+            Unit("Hero[0]").HP = 0;
+            Unit("Cat[0]").Stats.Swiftness = 1;
+
+            RunUntil(() => Unit("Fang[1]").HP < 40);
+        }
+
+        [Fact]
         public void CooldownsAreCommittedOnceTheTargetsAreKnownAndPassivesActAtTurnStart()
         {
             Fight(Status(30), new MonsterStats[0], Creature("Cat", "Cat", 1), Creature("Slime", "Slime", 20, ",\"Intuition\":10,\"CurrentHealth\":20"));

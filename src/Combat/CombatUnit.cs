@@ -111,12 +111,20 @@ namespace GalraVik.CloudMeadow.Combat
 
         public bool AffectedBy(BuffClass buffClass)
         {
-            return effects.Any(buff => buff.Class == buffClass);
+            return EffectsOfClass(buffClass).Any();
         }
 
         public Buff EffectOfClass(BuffClass buffClass)
         {
-            return effects.First(buff => buff.Class == buffClass);
+            return EffectsOfClass(buffClass).First();
+        }
+
+        /// <summary>
+        /// An effect cast by a unit that has died no longer holds; one with no caster does.
+        /// </summary>
+        private IEnumerable<Buff> EffectsOfClass(BuffClass buffClass)
+        {
+            return effects.Where(buff => buff.Class == buffClass && (buff.Caster == null || !buff.Caster.IsDead));
         }
 
         /// <summary>
