@@ -113,7 +113,9 @@ namespace Host
                         var result = Call(words[1], words[2], words.Skip(3).ToArray());
                         if (result != null)
                         {
-                            Console.WriteLine(result is string || result.GetType().IsPrimitive ? result : JsonUtility.ToJson(result));
+                            Console.WriteLine(result is string || result.GetType().IsPrimitive ? result
+                                              : result is UnityEngine.Object engineObject ? engineObject.name
+                                              : JsonUtility.ToJson(result));
                         }
                         break;
                     case "add":
