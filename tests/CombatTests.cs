@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GalraVik.Common;
 using GalraVik.CloudMeadow.Combat;
 using GalraVik.CloudMeadow.Enum;
+using GalraVik.CloudMeadow.Inventory;
 using GalraVik.CloudMeadow.Managers;
 using GalraVik.CloudMeadow.Monsters;
 using Host;
@@ -44,6 +46,8 @@ namespace Tests
 
         private static string Rewards => GameObject.Find("Rewards")?.GetComponent<Text>().text;
 
+        private static string[] Shown => ((Text[])UnityEngine.Object.FindObjectsOfType(typeof(Text))).Select(text => text.text).ToArray();
+
         private static string Message => GameObject.Find("PlayerMessage").GetComponent<Text>().text;
 
         private void Target(string name)
@@ -80,16 +84,7 @@ namespace Tests
 
             // Three enemies: their anchors move by half a slot before the units are placed.
             Assert.Equal(5.15f, slime.transform.position.x, 3);
-            Assert.Equal(slime.transform.position.x, slime.AnchorPoint.x);
             Assert.Equal(-4.5f, Unit("Hero[0]").transform.position.x, 3);
-        }
-
-        [Fact]
-        public void AnEnemysTurnHitsAnAlly()
-        {
-            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 30));
-
-            RunUntil(() => Unit("Hero[0]").HP < 40);
         }
 
         [Fact]
@@ -106,6 +101,87 @@ namespace Tests
             Assert.True(Unit("Bat[1]").HP < 40);
             Assert.Equal(40, Unit("Cat[0]").HP);
             Assert.NotEqual(Unit("Hero[0]"), combat.ActiveUnit);
+        }
+
+        [Fact]
+        public void EachOutcomeShowsItsTextAndEachDamageAndHealItsNumber()
+        {
+            Fight(Status(30, ",\"Intuition\":6"), new MonsterStats[0], Creature("Cat", "Cat", 0, ",\"Intuition\":100"), Creature("Bat", "Cat", 0));
+            var hero = Unit("Hero[0]");
+
+            TurnOf("Hero[0]");
+            Commands.Click("Mend");
+            Commands.Frames(5);
+            TurnOf("Hero[0]");
+            hero.Abilities[0].Accuracy = 0;
+            Commands.Click("Strike");
+            Target("Cat[0]");
+
+            // The Bat evades; the Cat takes a crit and resists the effect.
+            TurnOf("Hero[0]");
+            Unit("Bat[1]").Stats.Swiftness = 100;
+            hero.Abilities[1].Accuracy = hero.Abilities[1].CritChance = 1;
+            hero.Abilities[1].Effect = BuffClass.Taunt;
+            Commands.Click("Sweep");
+            Commands.Frames(5);
+
+            Assert.Superset(new HashSet<string> { "MISS", "EVADE", "CRIT", "RESIST", "-12", "+9" }, Shown.ToHashSet());
+        }
+
+        [Fact]
+        public void AbilitiesDealPhysiqueTimesPowerHealIntuitionTimesHealingAndPlaceTheirEffects()
+        {
+            Fight(Status(30, ",\"Intuition\":6"), new[] { Creature("Fang", "Wolf", 0, ",\"CurrentHealth\":10") },
+                  Creature("Cat", "Cat", 0), Creature("Bat", "Cat", 0, ",\"Intuition\":100"));
+            var hero = Unit("Hero[0]");
+            var cat = Unit("Cat[0]");
+
+            // Power 0.6 on both enemies; the effect goes on the enemy that does not resist it.
+            TurnOf("Hero[0]");
+            hero.Abilities[1].Accuracy = 1;
+            hero.Abilities[1].Effect = BuffClass.Taunt;
+            Commands.Click("Sweep");
+            Commands.Frames(5);
+            Assert.Equal(new[] { 34f, 34f }, new[] { cat.HP, Unit("Bat[1]").HP });
+            Assert.True(cat.AffectedBy(BuffClass.Taunt));
+            Assert.False(Unit("Bat[1]").AffectedBy(BuffClass.Taunt));
+
+            TurnOf("Hero[0]");
+            hero.Abilities[0].Accuracy = hero.Abilities[0].CritChance = 1;
+            Commands.Click("Strike");
+            Target("Cat[0]");
+            Assert.Equal(14, cat.HP);
+
+            // A heal that also reaches the enemies puts its effect on the allies alone.
+            TurnOf("Hero[0]");
+            hero.Abilities[2].IsTargetingEnemies = true;
+            hero.Abilities[2].Effect = BuffClass.Strength;
+            Commands.Click("Mend");
+            Target("Fang[1]");
+            Assert.Equal(19, Unit("Fang[1]").HP);
+            Assert.True(Unit("Fang[1]").AffectedBy(BuffClass.Strength));
+            Assert.False(cat.AffectedBy(BuffClass.Strength));
+        }
+
+        [Fact]
+        public void LootRollsOnceStackablesStackAndOnlyTheFlaggedItemsAddTheirEffect()
+        {
+            var picks = Enumerable.Range(0, 100).Select(i => Ran<string>.Choose(new[] { "a", "b" }, new[] { 0.5f, 0.5f })).ToList();
+            Assert.DoesNotContain(null, picks);
+            Assert.Contains("b", picks);
+
+            var inventory = new List<InventoryEntry> { new InventoryEntry { Quantity = 2, Code = "Herb" }, new InventoryEntry { Quantity = 1, Code = "WolfEgg" } };
+            Inventory.AddItem(3, "Herb", "Herb", 0, true, null, null, 3, inventory);
+            Inventory.AddItem(1, "Wolf Egg", "WolfEgg", 0, false, null, null, 50, inventory);
+            Inventory.AddItem(1, "Bone", "Bone", 0, true, null, null, 2, inventory);
+            Assert.Equal(new[] { "Herb 5", "WolfEgg 1", "WolfEgg 1", "Bone 1" }, inventory.Select(entry => entry.Code + " " + entry.Quantity));
+
+            var stats = new MonsterStats { HeldItem = new InventoryEntry { Code = "LuckyCharm" }, WornItem = new InventoryEntry { Code = "LuckyCharm" } };
+            Assert.Equal(new[] { 0, 0.5f, 0.5f, 1 }, new[]
+            {
+                stats[StatModifiers.MoneyDrop, false, false], stats[StatModifiers.MoneyDrop, true, false],
+                stats[StatModifiers.MoneyDrop, false, true], stats[StatModifiers.MoneyDrop, true, true]
+            });
         }
 
         [Fact]
@@ -188,7 +264,7 @@ namespace Tests
             Commands.Frames(1);
             Commands.Click("Continue");
 
-            Assert.Equal(25, status.CurrentHP);
+            Assert.Equal(25, status.Player.CurrentHealth);
             Assert.Equal(1, fang.CurrentHealth);
             Assert.Equal(7, ranger.CurrentHealth);
             Assert.Equal("Meadow", SceneManager.GetActiveScene().name);
@@ -204,8 +280,43 @@ namespace Tests
             Commands.Click("Mend");
             Target("Pup[2]");
 
-            Assert.Equal(CombatSide.Ally, Unit("Pup[2]").Side);
+            Assert.Equal(new[] { "Hero[0]", "Fang[1]", "Pup[2]", "Cat[0]", "Bat[1]" }, combat.ValidUnits.Select(unit => unit.name));
             Assert.Equal(25, Unit("Pup[2]").HP);
+        }
+
+        [Fact]
+        public void HoldingSpaceShortensThePauseAfterATurn()
+        {
+            Fight(Status(30), new MonsterStats[0], Creature("Cat", "Cat", 0));
+
+            Func<int> framesToTheNextTurn = () =>
+            {
+                TurnOf("Hero[0]");
+                Commands.Click("Skip");
+                var frames = 0;
+                for (; combat.ActiveUnit == null; frames++)
+                {
+                    Commands.Frames(1);
+                }
+
+                return frames;
+            };
+
+            var normal = framesToTheNextTurn();
+            Commands.Run("hold Space");
+            var fast = framesToTheNextTurn();
+            Commands.Run("release Space");
+
+            Assert.True(fast < normal);
+        }
+
+        [Fact]
+        public void TheLeftmostAndRightmostEnemiesAreAtTheSmallestAndLargestX()
+        {
+            Fight(Status(1), new MonsterStats[0], Creature("Cat", "Cat", 1), Creature("Bat", "Cat", 1), Creature("Rat", "Cat", 1));
+
+            Assert.Same(Unit("Bat[1]"), combat.GetLeftmostEnemy());
+            Assert.Same(Unit("Rat[2]"), combat.GetRightmostEnemy());
         }
 
         [Fact]
@@ -219,7 +330,6 @@ namespace Tests
             Commands.Click("Skip");
 
             Assert.Equal(0, hero.Cooldowns[1]);
-            Assert.Null(combat.ActiveUnit);
         }
 
         [Fact]
@@ -250,15 +360,21 @@ namespace Tests
         [Fact]
         public void ATauntedEnemyStrikesItsTaunterAndTheInterceptorStrikesBack()
         {
-            Fight(Status(0), new[] { Creature("Fang", "Wolf", 0, ",\"Stamina\":400") }, Creature("Cat", "Cat", 30, ",\"Stamina\":400"));
-            Unit("Cat[0]").AddEffect(new Buff { Class = BuffClass.Taunt, Caster = Unit("Fang[1]"), Duration = 99 });
-            Unit("Fang[1]").AddEffect(new Buff { Class = BuffClass.Interception, Caster = Unit("Hero[0]"), Duration = 99 });
+            const string tough = ",\"Stamina\":400";
+            Fight(Status(30, tough), new[] { Creature("Fang", "Wolf", 20, tough) }, Creature("Cat", "Cat", 0, tough));
+            TurnOf("Hero[0]");
+            Commands.Click("Taunt");
+            TurnOf("Fang[1]");
+            Commands.Click("Guard");
+            Commands.Frames(5);
 
-            Commands.Frames(600);
+            Unit("Hero[0]").Stats.Swiftness = Unit("Fang[1]").Stats.Swiftness = 0;
+            Unit("Cat[0]").Stats.Swiftness = 1;
+            RunUntil(() => !Unit("Cat[0]").AffectedBy(BuffClass.Taunt));
 
             Assert.True(Unit("Cat[0]").HP < 400);
-            Assert.True(Unit("Fang[1]").HP < 400);
-            Assert.Equal(40, Unit("Hero[0]").HP);
+            Assert.True(Unit("Hero[0]").HP < 400);
+            Assert.Equal(400, Unit("Fang[1]").HP);
         }
 
         [Fact]

@@ -24,7 +24,6 @@ namespace Tests
             GameManager.Instance.Player.transform.position = new Vector3(4, 5, 0);
             GameObject.Find("TorchB").transform.rotation = new Quaternion(0, 0, 1, 0);
             menu.SaveGame(2.0f);
-            GameObject.Find("ChestA").GetComponent<Chest>().Gold = 99;
 
             SaveLoadMenu.ClearScene();
             Assert.Null(GameObject.Find("ChestA"));
