@@ -5,6 +5,7 @@ using GalraVik.Common;
 using GalraVik.CloudMeadow.Combat;
 using GalraVik.CloudMeadow.Enum;
 using GalraVik.CloudMeadow.Inventory;
+using GalraVik.CloudMeadow.Items;
 using GalraVik.CloudMeadow.Managers;
 using GalraVik.CloudMeadow.Monsters;
 using Host;
@@ -85,6 +86,19 @@ namespace Tests
             // Three enemies: their anchors move by half a slot before the units are placed.
             Assert.Equal(5.15f, slime.transform.position.x, 3);
             Assert.Equal(-4.5f, Unit("Hero[0]").transform.position.x, 3);
+
+            // A profile without a retaliation skill.
+            var cat = Database.GetProfile("Cat");
+            cat.Retaliation = null;
+            try
+            {
+                Fight(Status(10), new MonsterStats[0], Creature("Bat", "Cat", 10));
+                Assert.Null(Unit("Bat[0]").RetaliationAbility);
+            }
+            finally
+            {
+                cat.Retaliation = "Strike";
+            }
         }
 
         [Fact]
@@ -198,7 +212,7 @@ namespace Tests
 
             Commands.Frames(1);
 
-            Assert.StartsWith("Victory | XP: 150 | Korona: 30 | Items: ", Rewards.Replace("\n", " | "));
+            Assert.StartsWith("Victory | XP: 150 | Korona: 45 | Items: ", Rewards.Replace("\n", " | "));
             Assert.True(GameManager.Status.CombatWon);
             Assert.Equal(150, status.Player.Xp);
             Assert.Equal(120, status.Party[0].Xp);
@@ -268,6 +282,17 @@ namespace Tests
             Assert.Equal(1, fang.CurrentHealth);
             Assert.Equal(7, ranger.CurrentHealth);
             Assert.Equal("Meadow", SceneManager.GetActiveScene().name);
+
+            // With the player disabled, the first ally is a companion and keeps its own HP.
+            combat = Scenes.BuildCombat(status, new CombatDescription { Allies = new List<MonsterStats> { fang }, Enemies = new List<MonsterStats> { Creature("Cat", "Cat", 1) }, DisablePlayer = true }, "Meadow");
+            Commands.Frames(1);
+            Unit("Cat[0]").HP = 0;
+            Unit("Fang[0]").HP = 12;
+            Commands.Frames(1);
+            Commands.Click("Continue");
+
+            Assert.Equal(12, fang.CurrentHealth);
+            Assert.Equal(25, status.Player.CurrentHealth);
         }
 
         [Fact]

@@ -665,8 +665,8 @@ namespace GalraVik.CloudMeadow.Combat
 
             // Abilities.First() throws for a profile with no abilities. A retaliation skill that
             // is also the first ability is skipped here because the loop above already initialised
-            // it.
-            if (unit.RetaliationAbility != unit.Abilities.First())
+            // it, and so is a profile without one.
+            if (unit.RetaliationAbility != null && unit.RetaliationAbility != unit.Abilities.First())
             {
                 unit.RetaliationAbility.Initialise(unit);
             }
@@ -1208,6 +1208,7 @@ namespace GalraVik.CloudMeadow.Combat
                 var exp = 0;
 
                 var currency          = 0.0f;
+                double moneyDrop      = 0;
                 var rewardedItemNames = new List<string>();
 
                 // XP is the sum of the enemies' rewards plus each member's own XPGain bonus,
@@ -1228,7 +1229,6 @@ namespace GalraVik.CloudMeadow.Combat
                 {
                     // Korona is a bonus
                     currency = AllEnemies.Aggregate(0.0f, (current, enemy) => current + enemy.Stats.KoronaReward);
-                    double moneyDrop = 0;
 
                     var mPlayer = GameManager.Status.Player;
                     if (Inventory.Inventory.Check(mPlayer.HeldItem))
@@ -1354,10 +1354,10 @@ namespace GalraVik.CloudMeadow.Combat
                     }
                 }
                 // The window shows only the player's XP including the player's bonus. Party
-                // members may have received different amounts.
+                // members may have received different amounts. The korona include the money-drop bonus.
                 WindowManager.Instance.CombatRewardWindow.Component.SetRewards(true,
                     exp + Mathf.CeilToInt(exp * GameManager.Status.Player.XPGain.Amount),
-                    Mathf.CeilToInt(currency),
+                    Mathf.CeilToInt((float) (currency + currency * moneyDrop)),
                     rewardedItemNames.ToArray());
             }
             else
@@ -1433,12 +1433,13 @@ namespace GalraVik.CloudMeadow.Combat
             {
                 // HP after the battle should carry over
 
-                // Find the player unit
-                var playerUnit = AllAllies.First();
+                // Find the player unit, none where the player is disabled
+                var playerUnit = GameManager.Instance.CombatDescription.DisablePlayer ? null : AllAllies.First();
                 // Carried-over HP is never below 1, so defeated units return with 1 HP.
-                GameManager.Status.CurrentHP = (int) playerUnit.HP >= 1
-                    ? (int) playerUnit.HP
-                    : 1;
+                if (playerUnit != null)
+                    GameManager.Status.CurrentHP = (int) playerUnit.HP >= 1
+                        ? (int) playerUnit.HP
+                        : 1;
 
                 foreach (var ally in AllAllies.Where(unit => unit != playerUnit))
                 {

@@ -102,7 +102,7 @@ namespace GalraVik.CloudMeadow.Monsters
 
         public Sprite Protrait => Resources.Load<Sprite>("Portraits/" + Name);
 
-        public AbilityNew RetaliationSkill => Instantiate(Database.GetAbility(Retaliation));
+        public AbilityNew RetaliationSkill => Retaliation == null ? null : Instantiate(Database.GetAbility(Retaliation));
 
         /// <summary>
         /// A fresh copy of each ability.
