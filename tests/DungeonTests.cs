@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using GalraVik.Common;
 using GalraVik.CloudMeadow.Managers;
 using GalraVik.CloudMeadow.Serialization;
@@ -53,6 +56,18 @@ namespace Tests
 
             Assert.Null(GameObject.Find("ChestA"));
             Assert.False(Directory.Exists(SaveLoad.SaveGamePath));
+        }
+
+        [Fact]
+        public void ASaveThatHoldsATypeNoSaveGameHoldsIsNotLoaded()
+        {
+            menu.SaveGame(2.0f);
+            var chest = new SceneObject { name = "ChestC", prefabName = "Chest" };
+            chest.objectComponents.Add(new ObjectComponent { componentName = "Host.Chest", fields = new Dictionary<string, object> { { "Note", new Version(1, 0) } } });
+            SaveLoad.Save(new SaveGame("Dungeon 2", new List<SceneObject> { chest }));
+
+            Assert.Throws<SerializationException>(() => menu.LoadGame(2.0f));
+            Assert.Null(GameObject.Find("ChestC"));
         }
 
         [Fact]

@@ -76,7 +76,7 @@ namespace GalraVik.CloudMeadow.Serialization
 
                 foreach(var g in OIs)
                 {
-                    if(g.transform.gameObject != this.gameObject)
+                    if(g.transform.parent == this.transform)
                     {
                         g.idParent = this.id;
                         g.SetID();
@@ -114,7 +114,7 @@ namespace GalraVik.CloudMeadow.Serialization
 
             var json = SaveGamePath + saveGame.savegameName + ".json";
 
-            var json_stream = File.CreateText(json);
+            using var json_stream = File.CreateText(json);
 
             string versionData = JsonUtility.ToJson(new Data(GameManager.Version, GameManager.Instance.Player.transform.position));
 
@@ -122,7 +122,7 @@ namespace GalraVik.CloudMeadow.Serialization
 
             json_stream.Close();
 
-            var file = File.Create(SaveGamePath + saveGame.savegameName + ".sav");
+            using var file = File.Create(SaveGamePath + saveGame.savegameName + ".sav");
 
             b.Serialize(file, saveGame);
             file.Close();
@@ -138,6 +138,7 @@ namespace GalraVik.CloudMeadow.Serialization
 
                 AddSurrogates(ref ss);
                 b.SurrogateSelector = ss;
+                b.Binder = new SaveGameBinder(ss);
 
                 if(File.Exists(SaveGamePath + gameToLoad + ".json"))
                 {
@@ -153,6 +154,7 @@ namespace GalraVik.CloudMeadow.Serialization
                         }
                         else
                         {
+                            r.Close();
                             Directory.Delete(SaveGamePath, true);
 
                             return null;
@@ -160,7 +162,7 @@ namespace GalraVik.CloudMeadow.Serialization
                     }
                 }
 
-                var file = File.Open(SaveGamePath + gameToLoad + ".sav", FileMode.Open);
+                using var file = File.Open(SaveGamePath + gameToLoad + ".sav", FileMode.Open);
                 var sg = (SaveGame)b.Deserialize(file);
 
                 file.Close();
