@@ -569,34 +569,34 @@ namespace GalraVik.CloudMeadow.Combat
             // The unit's slot index is the number of units already on its side. The anchor arrays
             // must therefore hold at least as many entries as the largest side, or this index
             // throws.
-            var side_unitCount = (side == CombatSide.Ally)
-                                     ? AllAllies.Count()
-                                     : AllEnemies.Count();
+            var sideUnitCount = (side == CombatSide.Ally)
+                                    ? AllAllies.Count()
+                                    : AllEnemies.Count();
 
-            var nextAnchor = side == CombatSide.Ally ? allyAnchors[side_unitCount] : enemyAnchors[side_unitCount];
+            var nextAnchor = side == CombatSide.Ally ? allyAnchors[sideUnitCount] : enemyAnchors[sideUnitCount];
 
             // apply combatMonsterPositionModifier to x and y coords for unit position
-            var pos1   = nextAnchor.position;
+            var anchorPoint = nextAnchor.position;
             // The opposite anchor comes from the other side's array at the same slot index, so
             // both arrays need that slot.
-            var pos2   = ((side != CombatSide.Enemy) ? enemyAnchors[side_unitCount] : allyAnchors[side_unitCount]).position;
+            var oppositeAnchorPoint = ((side != CombatSide.Enemy) ? enemyAnchors[sideUnitCount] : allyAnchors[sideUnitCount]).position;
             var offset = GameManager.Instance.CombatDescription.UnitOffset;
 
-            pos1.x += offset.x;
-            pos1.y += offset.y;
+            anchorPoint.x += offset.x;
+            anchorPoint.y += offset.y;
 
-            pos2.x += offset.x;
-            pos2.y += offset.y;
+            oppositeAnchorPoint.x += offset.x;
+            oppositeAnchorPoint.y += offset.y;
 
-            var go = Instantiate(combatUnitPrefab, pos1, Quaternion.identity);
+            var go = Instantiate(combatUnitPrefab, anchorPoint, Quaternion.identity);
 
-            go.name = $"{stats.Name}[{side_unitCount}]";
+            go.name = $"{stats.Name}[{sideUnitCount}]";
 
             var unit = go.GetComponent<CombatUnit>();
 
             unit.Side             = side;
-            unit.AnchorPoint      = pos1;
-            unit.OppositeAnchorPoint = pos2;
+            unit.AnchorPoint      = anchorPoint;
+            unit.OppositeAnchorPoint = oppositeAnchorPoint;
             unit.CombatManager    = this;
 
             unit.Stats = stats;
@@ -645,13 +645,8 @@ namespace GalraVik.CloudMeadow.Combat
                 unit.Abilities.Add(ability);
                 ability.Initialise(unit);
 
-                // The loop values are copied into locals so that each delegate keeps its own
-                // ability and unit.
-                var localAbility = ability;
-                var localUnit = unit;
-
-                onCombatStart += delegate { localAbility.OnCombatStartEvent(localUnit); };
-                onCombatEnd += delegate { localAbility.OnCombatEndEvent(localUnit); };
+                onCombatStart += delegate { ability.OnCombatStartEvent(unit); };
+                onCombatEnd += delegate { ability.OnCombatEndEvent(unit); };
             }
 
             var profile = unit.Stats.Profile;
@@ -787,18 +782,18 @@ namespace GalraVik.CloudMeadow.Combat
 
         public void DisplayDamageNumbers(CombatUnit target, float damage)
         {
-            var go         = damageNumbersPool.Create(GetNonOverlappingPrefabPoint(target.transform.position));
-            var floatAxing = go.GetComponent<FloatingDigits>();
+            var go = damageNumbersPool.Create(GetNonOverlappingPrefabPoint(target.transform.position));
+            var floatingDigits = go.GetComponent<FloatingDigits>();
 
-            floatAxing.Display(damage, false);
+            floatingDigits.Display(damage, false);
         }
 
         public void DisplayHealingNumbers(CombatUnit target, float damage)
         {
-            var go         = damageNumbersPool.Create(GetNonOverlappingPrefabPoint(target.transform.position));
-            var floatAxing = go.GetComponent<FloatingDigits>();
+            var go = damageNumbersPool.Create(GetNonOverlappingPrefabPoint(target.transform.position));
+            var floatingDigits = go.GetComponent<FloatingDigits>();
 
-            floatAxing.Display(damage, true);
+            floatingDigits.Display(damage, true);
         }
 
         private static Vector3 overlappingOffset = Vector3.zero;
@@ -837,8 +832,8 @@ namespace GalraVik.CloudMeadow.Combat
 
             if (passiveUnitTurnStartRoutine != null)
             {
-                // The routine is stepped twice per frame, the second MoveNext at 771. A non-null
-                // Current counts as finished.
+                // The routine is stepped twice per frame, the second MoveNext in the else branch.
+                // A non-null Current counts as finished.
                 if (passiveUnitTurnStartRoutine.Current != null ||
                     !passiveUnitTurnStartRoutine.MoveNext())
                 {
@@ -1464,7 +1459,7 @@ namespace GalraVik.CloudMeadow.Combat
         /// </summary>
         private bool TryGetTargetsFromAbility(CombatUnit caster, AbilityNew ability,
                                               out IEnumerable<CombatUnit> enemyTargets, out IEnumerable<CombatUnit> alliedUnits,
-                                              out CombatUnit concurrentTarget)
+                                              out CombatUnit interceptor)
         {
             if ((ability.IsTargetSingleEnemy && !ability.CanTargetCandidateEnemy(targetedEnemy)) ||
                 (ability.IsTargetSingleAlly && !ability.CanTargetCandidateAlly(targetedAlly)))
@@ -1496,7 +1491,7 @@ namespace GalraVik.CloudMeadow.Combat
 
                 enemyTargets = null;
                 alliedUnits = null;
-                concurrentTarget = null;
+                interceptor = null;
 
                 return false;
             }
@@ -1511,14 +1506,14 @@ namespace GalraVik.CloudMeadow.Combat
 
             // Only the units that will be struck are checked for an interceptor, meaning the first
             // SingleTargetAoeCount units for single-target abilities and all of them otherwise.
-            concurrentTarget = enemyTargets.Take(ability.IsTargetSingleEnemy
-                                                     ? ability.SingleTargetAoeCount
-                                                     : enemyTargets.Count())
-                                           .Where(
-                                                unit => unit.AffectedBy(BuffClass.Interception)
-                                                        && unit.RetaliationAbility != null)
-                                           .Select(unit => unit.EffectOfClass(BuffClass.Interception).Caster)
-                                           .FirstOrDefault();
+            interceptor = enemyTargets.Take(ability.IsTargetSingleEnemy
+                                                ? ability.SingleTargetAoeCount
+                                                : enemyTargets.Count())
+                                      .Where(
+                                           unit => unit.AffectedBy(BuffClass.Interception)
+                                                   && unit.RetaliationAbility != null)
+                                      .Select(unit => unit.EffectOfClass(BuffClass.Interception).Caster)
+                                      .FirstOrDefault();
 
             return true;
         }
