@@ -37,11 +37,8 @@ namespace GalraVik.CloudMeadow.Persistence
                     string.Format("Level: {0}\nDate: {1}\n{2}",
                         g.Player.Level, g.CurrentTime.ShortForm(), GetTimePlayed(g.TimePlayed));
 
-                GameObject go;
-
-                var go2 = new GameObject();
-                go2.name = "Player";
-                go = go2;
+                var go = new GameObject();
+                go.name = "Player";
                 go.AddComponent<Image>();
                 go.GetComponent<Image>().sprite = g.Player.Profile.Protrait;
                 go.transform.SetParent(PlayerPortrait.transform);
@@ -57,9 +54,8 @@ namespace GalraVik.CloudMeadow.Persistence
                         break;
                     }
 
-                    go2 = new GameObject();
-                    go2.name = g.Party[i].Name;
-                    go = go2;
+                    go = new GameObject();
+                    go.name = g.Party[i].Name;
 
                     go.AddComponent<Image>();
                     go.GetComponent<Image>().sprite = g.Party[i].Profile.Protrait;

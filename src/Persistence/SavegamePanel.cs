@@ -39,19 +39,19 @@ namespace GalraVik.CloudMeadow.Persistence
 
         public bool SaveButtonEnabled { get { return LevelDescription.Instance.SaveInLevel; } }
 
-        public void SelectSaveSlot(SaveSlot sss)
+        public void SelectSaveSlot(SaveSlot saveSlot)
         {
-            selectedSaveSlot = sss;
+            selectedSaveSlot = saveSlot;
 
             foreach(var ss in cachedSaveSlots)
             {
                 ss.Deselect();
             }
 
-            sss.Select();
+            saveSlot.Select();
 
             {
-                var g = SaveGameManager.GetData(sss.Index);
+                var g = SaveGameManager.GetData(saveSlot.Index);
                 if(g != null)
                 {
                     if(GameManager.CompadiableVersions.Contains(g.Version))
