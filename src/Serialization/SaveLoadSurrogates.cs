@@ -43,13 +43,10 @@ namespace GalraVik.CloudMeadow.Serialization
 
         public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
         {
-            var go = (GameObject)obj;
         }
 
         public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
         {
-            var go = (GameObject)obj;
-
             return obj;
         }
 
@@ -93,13 +90,10 @@ namespace GalraVik.CloudMeadow.Serialization
 
         public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
         {
-            var v = (Texture2D)obj;
         }
 
         public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
         {
-            var v = (Texture2D)obj;
-
             return obj;
         }
 
@@ -112,13 +106,10 @@ namespace GalraVik.CloudMeadow.Serialization
 
         public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
         {
-            var t = (Transform)obj;
         }
 
         public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
         {
-            var t = (Transform)obj;
-
             return obj;
         }
 

@@ -112,15 +112,15 @@ namespace GalraVik.CloudMeadow.Serialization
 
             CheckPath(SaveGamePath);
 
-            var json = SaveGamePath + saveGame.savegameName + ".json";
+            var jsonPath = SaveGamePath + saveGame.savegameName + ".json";
 
-            using var json_stream = File.CreateText(json);
+            using var jsonStream = File.CreateText(jsonPath);
 
             string versionData = JsonUtility.ToJson(new Data(GameManager.Version, GameManager.Instance.Player.transform.position));
 
-            json_stream.Write(versionData.Crypt());
+            jsonStream.Write(versionData.Crypt());
 
-            json_stream.Close();
+            jsonStream.Close();
 
             using var file = File.Create(SaveGamePath + saveGame.savegameName + ".sav");
 
@@ -142,9 +142,9 @@ namespace GalraVik.CloudMeadow.Serialization
 
                 if(File.Exists(SaveGamePath + gameToLoad + ".json"))
                 {
-                    var json = SaveGamePath + gameToLoad + ".json";
+                    var jsonPath = SaveGamePath + gameToLoad + ".json";
 
-                    using(StreamReader r = File.OpenText(json))
+                    using(StreamReader r = File.OpenText(jsonPath))
                     {
                         var data = JsonUtility.FromJson<Data>(r.ReadToEnd().Derypt());
 
@@ -180,23 +180,12 @@ namespace GalraVik.CloudMeadow.Serialization
 
         private static void AddSurrogates(ref SurrogateSelector ss)
         {
-            var _vector3Surrogate = new Vector3Surrogate();
-            ss.AddSurrogate(typeof(Vector3), new StreamingContext(StreamingContextStates.All), _vector3Surrogate);
-
-            var _textureSurrogate = new Texture2DSurrogate();
-            ss.AddSurrogate(typeof(Texture2D), new StreamingContext(StreamingContextStates.All), _textureSurrogate);
-
-            var _colorSurrogate = new ColorSurrogate();
-            ss.AddSurrogate(typeof(Color), new StreamingContext(StreamingContextStates.All), _colorSurrogate);
-
-            var _gameObjectSurrogate = new GameObjectSurrogate();
-            ss.AddSurrogate(typeof(GameObject), new StreamingContext(StreamingContextStates.All), _gameObjectSurrogate);
-
-            var _transformSurrogate = new TransformSurrogate();
-            ss.AddSurrogate(typeof(Transform), new StreamingContext(StreamingContextStates.All), _transformSurrogate);
-
-            var _quaternionSurrogate = new QuaternionSurrogate();
-            ss.AddSurrogate(typeof(Quaternion), new StreamingContext(StreamingContextStates.All), _quaternionSurrogate);
+            ss.AddSurrogate(typeof(Vector3), new StreamingContext(StreamingContextStates.All), new Vector3Surrogate());
+            ss.AddSurrogate(typeof(Texture2D), new StreamingContext(StreamingContextStates.All), new Texture2DSurrogate());
+            ss.AddSurrogate(typeof(Color), new StreamingContext(StreamingContextStates.All), new ColorSurrogate());
+            ss.AddSurrogate(typeof(GameObject), new StreamingContext(StreamingContextStates.All), new GameObjectSurrogate());
+            ss.AddSurrogate(typeof(Transform), new StreamingContext(StreamingContextStates.All), new TransformSurrogate());
+            ss.AddSurrogate(typeof(Quaternion), new StreamingContext(StreamingContextStates.All), new QuaternionSurrogate());
         }
 
         private static void CheckPath(string path)
@@ -569,9 +558,7 @@ namespace GalraVik.CloudMeadow.Serialization
 
                     if(info != null)
                     {
-                        var val = kvp.Value;
-
-                        info.SetValue(component, val);
+                        info.SetValue(component, kvp.Value);
                     }
                 }
             }
